@@ -90,7 +90,10 @@ namespace TPMDoctor
             else if (args[0].ToLower().Equals("-n"))
                 System.Console.Write(tpm.TPMIndexCount);
             else if (args[0].ToLower().Equals("-ss"))
+            {
+                tpm.GetSS();
                 System.Console.Write(tpm.SS);
+            }
             else if (args[0].ToLower().Equals("-rh")) // root pub key hash
                 System.Console.Write(sRootHash);
             else if (args[0].ToLower().Equals("-sh")) //server pub key hash
