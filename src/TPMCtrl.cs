@@ -195,7 +195,7 @@ namespace TPMDoctor
             {
                 byte[] aBootTick = new byte[4];
                 byte[] bBootTick = new byte[4];
-                Array.Copy(m_UserData, 0, aBootTick, 0, 3);
+                Array.Copy(m_UserData, 0, aBootTick, 0, BOOTTICK_LENGTH);
                 bBootTick[0] = aBootTick[2];
                 bBootTick[1] = aBootTick[1];
                 bBootTick[2] = aBootTick[0];
@@ -212,15 +212,15 @@ namespace TPMDoctor
         {
             get
             {
-                byte[] aBootTick = new byte[4];
-                byte[] bBootTick = new byte[4];
-                Array.Copy(m_UserData, 0 + 3, aBootTick, 0, 3);
-                bBootTick[0] = aBootTick[2];
-                bBootTick[1] = aBootTick[1];
-                bBootTick[2] = aBootTick[0];
-                bBootTick[3] = 0;
+                byte[] aBootCount = new byte[4];
+                byte[] bBootCount = new byte[4];
+                Array.Copy(m_UserData, 0 + 3, aBootCount, 0, BOOTCOUNT_LENGTH);
+                bBootCount[0] = aBootCount[2];
+                bBootCount[1] = aBootCount[1];
+                bBootCount[2] = aBootCount[0];
+                bBootCount[3] = 0;
 
-                return BitConverter.ToInt32(bBootTick, 0);
+                return BitConverter.ToInt32(bBootCount, 0);
             }
         }
 
