@@ -103,11 +103,8 @@ namespace TPMDoctor
         {
             get
             {
-                byte bIsOwnerSet = IsOwnerSet();
                 // Any nonzero byte counts as set, and only 00 means the owner is not set.
-                bool bOwnerSetSuccess = (bIsOwnerSet != 0);
-
-                return bOwnerSetSuccess;
+                return IsOwnerSet() != 0;
             }
         }
 
@@ -119,11 +116,7 @@ namespace TPMDoctor
         {
             get
             {
-                byte[] bHWID = new byte[HWID_LENGTH];
-                Array.Copy(m_bHWID, 0, bHWID, 0, HWID_LENGTH);
-                string sHWIDInit = Encoding.ASCII.GetString(bHWID);
-
-                return sHWIDInit;
+                return Encoding.ASCII.GetString(m_bHWID);
             }
         }
 
@@ -133,10 +126,7 @@ namespace TPMDoctor
             {
                 // This shows the buffer last filled by GetSS, and it is all zeros if GetSS has not
                 // run.
-                byte[] bSS = new byte[128];
-                Array.Copy(m_SS, 0, bSS, 0, 128);
-
-                return BitConverter.ToString(bSS, 0);
+                return BitConverter.ToString(m_SS, 0);
             }
         }
 
@@ -177,10 +167,7 @@ namespace TPMDoctor
         {
             get
             {
-                byte[] bCert = new byte[541];
-                Array.Copy(m_Cert, 0, bCert, 0, 541);
-
-                return BitConverter.ToString(bCert, 0);
+                return BitConverter.ToString(m_Cert, 0);
             }
         }
 
@@ -278,8 +265,7 @@ namespace TPMDoctor
                 Array.Copy(m_UserData, 0 + 12, bHWID, 0, HWID_LENGTH);
                 // This returns both the hex form and the ASCII form, because the stored bytes may
                 // not be printable.
-                string sHWID = BitConverter.ToString(bHWID) + ": " + Encoding.ASCII.GetString(bHWID);
-                return sHWID;
+                return BitConverter.ToString(bHWID) + ": " + Encoding.ASCII.GetString(bHWID);
             }
         }
 
@@ -294,9 +280,7 @@ namespace TPMDoctor
                 fixed (byte* pHWID = bHWID)
                 {
                     GetHWIDFromNIC(pHWID);
-                    string sHWID = BitConverter.ToString(bHWID) + ": " + Encoding.ASCII.GetString(bHWID);
-
-                    return sHWID;
+                    return BitConverter.ToString(bHWID) + ": " + Encoding.ASCII.GetString(bHWID);
                 }
             }
         }
