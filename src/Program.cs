@@ -50,8 +50,8 @@ namespace TPMDoctor
                    + " SOLVEREN Root Key:  {10}",       
                    sRootHash,
                    sServerPubKeyHash,
-                   tpm.TPM_HWID.ToString(),
-                   tpm.NIC_HWID.ToString(),
+                   tpm.TPM_HWID,
+                   tpm.NIC_HWID,
                    tpm.BootTick.ToString(),
                    tpm.BootCount.ToString(),
                    tpm.ExpiryDate.ToShortDateString(),
@@ -70,8 +70,8 @@ namespace TPMDoctor
                 System.Console.Write("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}",
                    sRootHash,
                    sServerPubKeyHash,
-                   tpm.TPM_HWID.ToString(),
-                   tpm.NIC_HWID.ToString(),
+                   tpm.TPM_HWID,
+                   tpm.NIC_HWID,
                    tpm.BootTick.ToString(),
                    tpm.BootCount.ToString(),
                    tpm.ExpiryDate.ToShortDateString(),
@@ -82,9 +82,9 @@ namespace TPMDoctor
                    );
             }
             else if (args[0].ToLower().Equals("-in"))
-               System.Console.Write(tpm.NIC_HWID.ToString());
+               System.Console.Write(tpm.NIC_HWID);
             else if (args[0].ToLower().Equals("-it"))
-                System.Console.Write(tpm.TPM_HWID.ToString());
+                System.Console.Write(tpm.TPM_HWID);
             else if (args[0].ToLower().Equals("-o"))
                 System.Console.Write(tpm.IsTPMOwnerSet.ToString());
             else if (args[0].ToLower().Equals("-n"))
@@ -126,12 +126,9 @@ namespace TPMDoctor
         /// </summary>
         static string GetSHA1Hash(byte[] pub_key)
         {
-            System.Security.Cryptography.SHA1 sha1;
-            sha1 = new System.Security.Cryptography.SHA1CryptoServiceProvider();
+            System.Security.Cryptography.SHA1 sha1 = new System.Security.Cryptography.SHA1CryptoServiceProvider();
 
-            byte[] sha1_hash = sha1.ComputeHash(pub_key);
-
-            return BitConverter.ToString(sha1_hash);
+            return BitConverter.ToString(sha1.ComputeHash(pub_key));
         }
     }
 }
